@@ -93,7 +93,8 @@ namespace SimplePOS
                 hint.Bounds = new Rectangle(3, 0, Math.Max(0, box.ClientSize.Width - 6), box.ClientSize.Height);
                 hint.Visible = box.TextLength == 0;
             };
-            hint.Click += delegate { box.Focus(); };
+            // MouseDown, not Click: a quick second click would be a double click and leave the focus where it was.
+            hint.MouseDown += delegate { box.Focus(); };
             box.Controls.Add(hint);
             box.TextChanged += place;
             box.SizeChanged += place;

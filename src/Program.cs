@@ -14,14 +14,15 @@ namespace SimplePOS
         [STAThread]
         static void Main(string[] args)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
+            // The probe is for a console: it needs no display.
             if (args.Length > 0 && args[0] == "--update-probe")
             {
                 try { Console.WriteLine(UpdateCheck.Probe(args.Length > 1 ? args[1] : WebServer.Version)); }
                 catch (Exception ex) { Console.WriteLine(ex.Message); }
                 return;
             }
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             if (UpdateCheck.InstallPending(false)) return;
             User u = Store.Users.Count == 0 ? FirstRunForm.Run(null) : LoginForm.SignIn(null);
             if (u == null) return;

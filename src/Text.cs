@@ -111,6 +111,15 @@ namespace SimplePOS
             "lr_stopped", "Sending stopped after an error.", "توقف الإرسال بعد خطأ.",
             "lr_verified", "Checked again: nothing is missing.", "تم الفحص مجدداً: لا ينقص شيء.",
             "lr_verify_missing", "Checked again: {0} records are still missing.", "تم الفحص مجدداً: ما زال ينقص {0} سجلات.",
+            "lr_no_link", "The main till's shared folder is not set (setting link_dir).", "لم يُحدَّد المجلد المشترك للجهاز الرئيسي (الإعداد link_dir).",
+            "lr_lines_error", "The queued lines could not be read", "تعذرت قراءة السطور المنتظرة",
+            "lr_clash", "The main till holds other data", "الجهاز الرئيسي يحمل بيانات أخرى",
+            "lr_why_fields", "missing or malformed fields", "حقول ناقصة أو تالفة",
+            "lr_why_no", "unreadable number", "رقم غير مقروء",
+            "lr_why_time", "unreadable time", "وقت غير مقروء",
+            "lr_why_amount", "unreadable amount", "مبلغ غير مقروء",
+            "lr_why_kind", "unknown kind", "نوع غير معروف",
+            "lr_why_legacy", "old line without a display number", "سطر قديم بلا رقم عرض",
         });
 
         static Dictionary<string, string[]> Load(string[] flat)
