@@ -14,7 +14,6 @@ namespace SimplePOS
     public class MainForm : Form
     {
         readonly Label _user;
-        bool _checked;
 
         public MainForm()
         {
@@ -57,15 +56,17 @@ namespace SimplePOS
         void CheckUpdates()
         {
             try { BigMsg.Info(this, UpdateCheck.CheckNow(this)); }
-            catch (Exception ex) { BigMsg.Error(this, L.T("update_failed", ex.Message), ex); }
+            catch (Exception ex)
+            {
+                Store.Log(ex);
+                BigMsg.Error(this, L.T("update_failed", ex.Message), ex);
+            }
         }
 
         /// <summary>The background update check runs once, when the window first shows.</summary>
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            if (_checked) return;
-            _checked = true;
             UpdateCheck.CheckAsync(this);
         }
 

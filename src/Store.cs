@@ -28,8 +28,11 @@ namespace SimplePOS
         {
             get
             {
-                if (_dataDir == null) _dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), BrandPack.Name);
-                Directory.CreateDirectory(_dataDir);
+                if (_dataDir == null)
+                {
+                    _dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), BrandPack.Name);
+                    Directory.CreateDirectory(_dataDir);
+                }
                 return _dataDir;
             }
             // What was read from the old folder is dropped, so the next read comes from the new one.

@@ -240,10 +240,9 @@ namespace SimplePOS
     {
         public static void Info(IWin32Window owner, string text) { Show(owner, text, Color.Black, L.T("ok"), null); }
 
-        /// <summary>Shows the message in red; the exception itself goes to the log.</summary>
+        /// <summary>Shows the message in red; the caller logs the exception.</summary>
         public static void Error(IWin32Window owner, string text, Exception ex)
         {
-            if (ex != null) Store.Log(ex);
             Show(owner, L.T("error") + "\n\n" + text, Ui.Red, L.T("ok"), null);
         }
 

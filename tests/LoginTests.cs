@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -36,13 +35,10 @@ namespace SimplePOS.Tests
 
         static bool Key(Form f, Keys k) { return (bool)Call(f, "ProcessCmdKey", new Message(), k); }
 
-        // Runs after the step returns, so a window it opens is the next step's.
-        static Action<Form> Later(Action<Form> a) { return f => f.BeginInvoke(a, f); }
-
         // Fast keys, then Enter, whose '\r' may reach OnKeyPress too.
         static Action<Form> Swipe(string code)
         {
-            return Later(f => { foreach (char c in code + "\r") Call(f, "OnKeyPress", new KeyPressEventArgs(c)); Key(f, Keys.Return); });
+            return f => { foreach (char c in code + "\r") Call(f, "OnKeyPress", new KeyPressEventArgs(c)); Key(f, Keys.Return); };
         }
 
         static TextBox[] Boxes(Control c)
@@ -53,10 +49,10 @@ namespace SimplePOS.Tests
         // Name, password, confirmation: both forms' order.
         static Action<Form> Fill(string name, string pw, string confirm)
         {
-            return Later(f => { var b = Boxes(f); b[0].Text = name; b[1].Text = pw; b[2].Text = confirm; Click(f, L.T("ok")); });
+            return f => { var b = Boxes(f); b[0].Text = name; b[1].Text = pw; b[2].Text = confirm; Click(f, L.T("ok")); };
         }
 
-        static Action<Form> Login(string pw) { return Later(f => { Boxes(f)[0].Text = pw; Click(f, L.T("login")); }); }
+        static Action<Form> Login(string pw) { return f => { Boxes(f)[0].Text = pw; Click(f, L.T("login")); }; }
 
         static Action<Form> Says(string key, params object[] a) { return f => { Assert.Contains(L.T(key, a), AllText(f)); f.Close(); }; }
 
@@ -139,8 +135,8 @@ namespace SimplePOS.Tests
                 var mona = Add("Mona", "admin", "m1");
                 var help = new List<string>();
                 Action<Form> read = h => { help.Add(AllText(h)); h.Close(); };
-                Run(() => LoginForm.SignIn(null), Later(f => Key(f, Keys.F1)), read,
-                    Later(f => { mona.Card = "7700112233"; Key(f, Keys.F1); }), read, f => f.Close());
+                Run(() => LoginForm.SignIn(null), f => Key(f, Keys.F1), read,
+                    f => { mona.Card = "7700112233"; Key(f, Keys.F1); }, read, f => f.Close());
                 Assert.Contains(L.T("sc_login_user"), help[0]);
                 Assert.DoesNotContain(L.T("sc_login_card"), help[0]);
                 Assert.Contains(L.T("sc_login_card"), help[1]);
@@ -153,7 +149,7 @@ namespace SimplePOS.Tests
             using (new TempData())
             {
                 Add("Ali", "admin", "");
-                Run(() => LoginForm.SignIn(null), Login(""), Later(c => Click(c, L.T("yes"))),
+                Run(() => LoginForm.SignIn(null), Login(""), c => Click(c, L.T("yes")),
                     Fill("Ali", "n1", "n2"), Says("passwords_differ"),
                     Fill("Ali", "n1", "n1"));
                 Store.DataDir = Store.DataDir;
@@ -168,10 +164,7 @@ namespace SimplePOS.Tests
             {
                 var mona = Add("Mona", "admin", "local");
                 var sam = Add("Sam", "cashier", "s1");
-                var free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-                free.Stop();
+                string url = LoopbackUrl();
                 Store.Settings.Set("cloud_url", url);
                 Run(() => LoginForm.SignIn(null), Login("local"), Says("cloud_unreachable"), f => f.Close());
                 Assert.DoesNotContain("wrong password", File.ReadAllText(Path.Combine(Store.DataDir, "log.txt")));

@@ -7,6 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -56,8 +58,14 @@ namespace SimplePOS.Tests
                     // A step acts on a window only once, and only when a new one has come up.
                     if (top == null || top == last || steps_.Count == 0) return;
                     last = top;
-                    try { steps_.Dequeue()(top); }
-                    catch (Exception e) { error = e; foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }
+                    var step = steps_.Dequeue();
+                    // Run after the tick returns: under Mono the timer does not fire again while a
+                    // window that a step opens from inside the tick is up.
+                    top.BeginInvoke((MethodInvoker)delegate
+                    {
+                        try { step(top); }
+                        catch (Exception e) { error = e; foreach (var f in Application.OpenForms.Cast<Form>().ToList()) f.Close(); }
+                    });
                 };
                 timer.Start();
                 try { result = body(); } catch (Exception e) { error = error ?? e; }
@@ -69,6 +77,16 @@ namespace SimplePOS.Tests
             if (error != null) throw new Exception("UI run failed", error);
             Assert.True(steps_.Count == 0, steps_.Count + " step(s) never ran");
             return result;
+        }
+
+        /// <summary>An address on a free loopback port, for a server a test runs.</summary>
+        public static string LoopbackUrl()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return "http://127.0.0.1:" + port + "/";
         }
 
         /// <summary>The first control of a type under root that matches.</summary>

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -39,10 +38,7 @@ namespace SimplePOS.Tests
         /// <summary>Serves _files (by name; a .exe after _delay ms) on a free loopback port, the note home too.</summary>
         public UpdateTests()
         {
-            var t = new TcpListener(IPAddress.Loopback, 0);
-            t.Start();
-            _root = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port + "/";
-            t.Stop();
+            _root = LoopbackUrl();
             _web.Prefixes.Add(_root);
             _web.Start();
             new Thread(() => { try { while (true) { var c = _web.GetContext(); ThreadPool.QueueUserWorkItem(_ => Answer(c)); } } catch { } }) { IsBackground = true }.Start();
