@@ -496,7 +496,7 @@ namespace SimplePOS
         {
             Match m = Regex.Match(json ?? "", "\"" + Regex.Escape(key) + "\"\\s*:\\s*\"((?:[^\"\\\\]|\\\\.)*)\"");
             if (!m.Success) { return ""; }
-            return m.Groups[1].Value.Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\/", "/").Replace("\\\\", "\\");
+            return Regex.Replace(m.Groups[1].Value, "\\\\([n\"/\\\\])", e => e.Groups[1].Value == "n" ? "\n" : e.Groups[1].Value);
         }
     }
 

@@ -199,7 +199,8 @@ namespace SimplePOS
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             base.OnFormClosed(e);
-            if (_wc != null) { try { _wc.Dispose(); } catch { } }
+            // A download still running is cancelled; its completion then deletes the .part file.
+            if (_wc != null) { try { _wc.CancelAsync(); _wc.Dispose(); } catch { } }
             // After a successful Finish the .part file has already been renamed, so nothing is
             // left to delete.
             if (!_done) { try { File.Delete(_path + ".part"); } catch { } }
