@@ -54,7 +54,7 @@ namespace SimplePOS
                 }
                 // The preview comes back as a value. A failure is reported through its Error text,
                 // not by an exception.
-                var p = TillHoldDesk.Run(delegate { return TillLink.CheckRestore(); });
+                var p = WaitCursor.Run(delegate { return TillLink.CheckRestore(); });
                 if (p.Error.Length > 0)
                 {
                     BigMsg.Info(owner, L.T("lr_failed", p.Error));
@@ -263,7 +263,7 @@ namespace SimplePOS
                 // Disabled before the call so a second click cannot start a second send. It is
                 // re-enabled only when the send throws.
                 _send.Enabled = false;
-                _rep = TillHoldDesk.Run(delegate { return TillLink.SendAgain(_p); });
+                _rep = WaitCursor.Run(delegate { return TillLink.SendAgain(_p); });
                 Fill();
             }
             catch (Exception ex)

@@ -1,7 +1,7 @@
 /*
  * The link of a secondary till to the main till: finds the records of this till that the main till's
- * central backup lacks (CheckRestore) and writes them back to it (SendAgain). TillHoldDesk holds the
- * till (a wait cursor) while such a job runs.
+ * central backup lacks (CheckRestore) and writes them back to it (SendAgain). WaitCursor shows
+ * a wait cursor while such a job runs.
  *
  * Files, UTF-8, one record a line, fields split by TAB, times yyyy-MM-dd HH:mm:ss, numbers invariant:
  *   DataDir/receipts.txt      no, display no, time, total (e.g. 12.50); an old line lacks the display no
@@ -391,8 +391,8 @@ namespace SimplePOS
         }
     }
 
-    /// <summary>Holds the till while a job runs: a wait cursor, put back afterwards.</summary>
-    public static class TillHoldDesk
+    /// <summary>Shows a wait cursor while a job runs and puts the old cursor back afterwards.</summary>
+    public static class WaitCursor
     {
         public static T Run<T>(Func<T> job)
         {
