@@ -31,10 +31,10 @@ namespace SimplePOS
     }
 
     /// <summary>The running build.</summary>
-    public static class WebServer
+    public static class RunningBuild
     {
         /// <summary>Major.minor.build of the assembly, which the build file's Version sets.</summary>
-        public static string Version { get { return typeof(WebServer).Assembly.GetName().Version.ToString(3); } }
+        public static string Version { get { return typeof(RunningBuild).Assembly.GetName().Version.ToString(3); } }
     }
 
     public static class WebDiag

@@ -53,7 +53,7 @@ namespace SimplePOS
                 req.Method = "POST";
                 req.Timeout = req.ReadWriteTimeout = TimeoutMs;
                 req.ContentType = "application/x-www-form-urlencoded";
-                req.UserAgent = BrandPack.UserAgent(WebServer.Version);
+                req.UserAgent = BrandPack.UserAgent(RunningBuild.Version);
                 var body = Encoding.UTF8.GetBytes(form);
                 using (var s = req.GetRequestStream()) s.Write(body, 0, body.Length);
                 using (var r = (HttpWebResponse)req.GetResponse())

@@ -17,7 +17,7 @@ namespace SimplePOS
             // The probe is for a console: it needs no display.
             if (args.Length > 0 && args[0] == "--update-probe")
             {
-                try { Console.WriteLine(UpdateCheck.Probe(args.Length > 1 ? args[1] : WebServer.Version)); }
+                try { Console.WriteLine(UpdateCheck.Probe(args.Length > 1 ? args[1] : RunningBuild.Version)); }
                 catch (Exception ex) { Console.WriteLine(ex.Message); }
                 return;
             }

@@ -134,7 +134,7 @@ namespace SimplePOS
 
         public static Label PoweredBy()
         {
-            var l = Lbl(L.T("powered_by", BrandPack.Name, WebServer.Version), 9, false, ContentAlignment.MiddleCenter);
+            var l = Lbl(L.T("powered_by", BrandPack.Name, RunningBuild.Version), 9, false, ContentAlignment.MiddleCenter);
             l.ForeColor = Gray;
             return l;
         }

@@ -97,7 +97,7 @@ namespace SimplePOS
                                 // The date is saved even when up to date, so an unchanged feed is
                                 // not fetched again today.
                                 if (!info.Newer) { return; }
-                                Store.Log("update check: " + info.Version + " available (running " + WebServer.Version + "), mode " + mode);
+                                Store.Log("update check: " + info.Version + " available (running " + RunningBuild.Version + "), mode " + mode);
                                 if (mode == "auto") { DownloadInBackground(info); }
                                 else { Offer(owner, info); }
                             }
@@ -119,7 +119,7 @@ namespace SimplePOS
             // Size is bytes shown in whole megabytes by integer division, e.g. 5767168 bytes gives
             // 5 MB and anything under 1 MB shows 0 MB. The check mark appears whenever the feed
             // gave any sha256 text.
-            string report = L.T("update_probe", info.Version, WebServer.Version)
+            string report = L.T("update_probe", info.Version, RunningBuild.Version)
                 + (info.Sha256.Length > 0 ? "  sha256 \u2713" : "")
                 + (info.Size > 0 ? "  " + (info.Size / 1024 / 1024).ToString(Fmt.Inv) + " MB" : "");
             if (!info.Newer) { return report + "\r\n" + L.T("update_uptodate"); }
@@ -135,11 +135,11 @@ namespace SimplePOS
         {
             if (info.Url.Length == 0)
             {
-                BigMsg.Info(owner, L.T("update_available_nourl", info.Version, WebServer.Version, info.Notes));
+                BigMsg.Info(owner, L.T("update_available_nourl", info.Version, RunningBuild.Version, info.Notes));
                 return;
             }
             // Ask returns true only for the Yes button.
-            bool yes = UpdateOfferForm.Ask(owner, L.T("update_offer", info.Version, WebServer.Version, info.Notes));
+            bool yes = UpdateOfferForm.Ask(owner, L.T("update_offer", info.Version, RunningBuild.Version, info.Notes));
             if (yes)
             {
                 Install(owner, info);
@@ -197,7 +197,7 @@ namespace SimplePOS
         {
             if (info.Url.Length == 0)
             {
-                BigMsg.Info(owner, L.T("update_available_nourl", info.Version, WebServer.Version, info.Notes));
+                BigMsg.Info(owner, L.T("update_available_nourl", info.Version, RunningBuild.Version, info.Notes));
                 return;
             }
             Install(owner, info);
@@ -222,7 +222,7 @@ namespace SimplePOS
                         WebDiag.EnableTls12();
                         using (WebClient wc = new WebClient())
                         {
-                            wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(WebServer.Version);
+                            wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(RunningBuild.Version);
                             wc.DownloadFile(info.Url, path + ".part");
                         }
                         // File.Move does not overwrite, so an older file at the path is deleted
@@ -279,7 +279,7 @@ namespace SimplePOS
                 if (!File.Exists(path)) { return false; }
                 // A pending setup whose version equals or is older than the running one is deleted
                 // instead of run.
-                if (!Newer(ver, WebServer.Version))
+                if (!Newer(ver, RunningBuild.Version))
                 {
                     try { File.Delete(path); } catch { }
                     return false;
@@ -422,7 +422,7 @@ namespace SimplePOS
             /// <summary>Notes by interface language; Notes holds the one for the current language.</summary>
             public string NotesAr = "";
             public string NotesEn = "";
-            public bool Newer { get { return Version.Length > 0 && UpdateCheck.Newer(Version, WebServer.Version); } }
+            public bool Newer { get { return Version.Length > 0 && UpdateCheck.Newer(Version, RunningBuild.Version); } }
         }
 
         /// <summary>
@@ -480,7 +480,7 @@ namespace SimplePOS
             // Timeout bounds GetResponse and ReadWriteTimeout each read, both 8000 ms.
             r.Timeout = 8000;
             r.ReadWriteTimeout = 8000;
-            r.UserAgent = BrandPack.UserAgent(WebServer.Version);
+            r.UserAgent = BrandPack.UserAgent(RunningBuild.Version);
             using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
             using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {

@@ -113,7 +113,7 @@ namespace SimplePOS
                 }
                 WebDiag.EnableTls12();
                 _wc = new WebClient();
-                _wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(WebServer.Version);
+                _wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(RunningBuild.Version);
                 _wc.DownloadProgressChanged += delegate (object s, DownloadProgressChangedEventArgs a)
                 {
                     // TotalBytesToReceive is -1 when the server sends no length, so the feed's

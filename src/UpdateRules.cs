@@ -110,7 +110,7 @@ namespace SimplePOS
             if (Store.Settings.Get("phone_home_last", "") == today) { return false; }
             Store.Settings.Set("phone_home_last", today);
             Store.Settings.Save();
-            string ver = WebServer.Version, url = Url;
+            string ver = RunningBuild.Version, url = Url;
             url += (url.Contains("?") ? "&" : "?") + "v=" + Uri.EscapeDataString(ver);
             // A pool thread is a background thread: a slow server never holds the window or the exit.
             ThreadPool.QueueUserWorkItem(delegate

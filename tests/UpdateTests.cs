@@ -89,7 +89,7 @@ namespace SimplePOS.Tests
             File.Delete(path);
             Assert.True(UiDriver.Run(() => { using (var f = new Form()) { GC.KeepAlive(f.Handle); CheckAsync(f); return Wait("installs at the next exit", "phone home: sent"); } }));
             Assert.Equal("9.3.0\t" + path + "\t" + Sha, File.ReadAllText(PendingMarker).TrimEnd());
-            Assert.Equal(1, _hits.Count(x => x == "/ping?v=" + WebServer.Version));
+            Assert.Equal(1, _hits.Count(x => x == "/ping?v=" + RunningBuild.Version));
             // Asked by Serve and by the check; not again the same day.
             CheckAsync(new Form());
             Thread.Sleep(500);
@@ -102,7 +102,7 @@ namespace SimplePOS.Tests
         {
             Serve("9.1.0");
             string report = UiDriver.Run(() => CheckNow(null), f => { Assert.Contains("Fixes", AllText(f)); Click(f, L.T("update_later")); });
-            Assert.Equal(L.T("update_probe", "9.1.0", WebServer.Version) + "  sha256 \u2713  0 MB", report);
+            Assert.Equal(L.T("update_probe", "9.1.0", RunningBuild.Version) + "  sha256 \u2713  0 MB", report);
             Serve("1.0.0");
             Assert.EndsWith(L.T("update_uptodate"), CheckNow(null));
             // Fetch clears a plain http url off this machine.
@@ -188,7 +188,7 @@ namespace SimplePOS.Tests
             Store.Settings.Set("phone_home_url", _root + "ping?till=2");
             Assert.True(PhoneHome.Daily() && !PhoneHome.Daily());
             Assert.True(Wait("phone home: sent"));
-            Assert.Equal(1, _hits.Count(x => x == "/ping?till=2&v=" + WebServer.Version));
+            Assert.Equal(1, _hits.Count(x => x == "/ping?till=2&v=" + RunningBuild.Version));
             _web.Close();
             Store.Settings.Set("phone_home_last", "2000-01-01");
             Assert.True(PhoneHome.Daily());
