@@ -37,7 +37,7 @@ namespace SimplePOS
         public static string Version { get { return typeof(RunningBuild).Assembly.GetName().Version.ToString(3); } }
     }
 
-    public static class WebDiag
+    public static class WebProtocols
     {
         /// <summary>Older .NET Framework defaults leave TLS 1.2 off, which most https servers require.</summary>
         public static void EnableTls12()

@@ -48,7 +48,7 @@ namespace SimplePOS
             string url = Store.Settings.Get("cloud_url", "").Trim().TrimEnd('/') + "/" + call;
             try
             {
-                WebDiag.EnableTls12();
+                WebProtocols.EnableTls12();
                 var req = (HttpWebRequest)WebRequest.Create(url);
                 req.Method = "POST";
                 req.Timeout = req.ReadWriteTimeout = TimeoutMs;

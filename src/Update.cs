@@ -219,7 +219,7 @@ namespace SimplePOS
                     // matches it; otherwise it is fetched again.
                     if (!File.Exists(path) || info.Sha256.Length == 0 || !Verify(path, info.Sha256))
                     {
-                        WebDiag.EnableTls12();
+                        WebProtocols.EnableTls12();
                         using (WebClient wc = new WebClient())
                         {
                             wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(RunningBuild.Version);
@@ -475,7 +475,7 @@ namespace SimplePOS
 
         static string Fetch(string url)
         {
-            WebDiag.EnableTls12();
+            WebProtocols.EnableTls12();
             HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
             // Timeout bounds GetResponse and ReadWriteTimeout each read, both 8000 ms.
             r.Timeout = 8000;

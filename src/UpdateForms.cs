@@ -111,7 +111,7 @@ namespace SimplePOS
                     Finish();
                     return;
                 }
-                WebDiag.EnableTls12();
+                WebProtocols.EnableTls12();
                 _wc = new WebClient();
                 _wc.Headers[HttpRequestHeader.UserAgent] = BrandPack.UserAgent(RunningBuild.Version);
                 _wc.DownloadProgressChanged += delegate (object s, DownloadProgressChangedEventArgs a)

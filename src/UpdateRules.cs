@@ -117,7 +117,7 @@ namespace SimplePOS
             {
                 try
                 {
-                    WebDiag.EnableTls12();
+                    WebProtocols.EnableTls12();
                     HttpWebRequest r = (HttpWebRequest)WebRequest.Create(url);
                     r.Timeout = 8000;
                     r.ReadWriteTimeout = 8000;
