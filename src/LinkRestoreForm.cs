@@ -2,7 +2,7 @@
  * Finds the records a secondary till holds that the central backup lacks, shows them for review,
  * and after a send shows what happened to each one. Open checks the till role and manager rights,
  * then runs TillLink.CheckRestore and opens the form with the preview and no report. Fill draws
- * the preview while _rep is null. Send stores the report from TillLink.SendAgain in _rep and calls
+ * the preview while _report is null. Send stores the report from TillLink.SendAgain in _report and calls
  * Fill again, so the same list and header switch to the results and the send button disappears.
  */
 using System;
@@ -24,11 +24,11 @@ namespace SimplePOS
         /// Preview from CheckRestore. It is fixed for the form's lifetime and is the input to
         /// SendAgain.
         /// </summary>
-        private readonly TillLink.RestorePreview _p;
+        private readonly TillLink.RestorePreview _preview;
         /// <summary>
         /// Null until a send succeeds. Fill picks its layout from this field.
         /// </summary>
-        private TillLink.RestoreReport _rep;
+        private TillLink.RestoreReport _report;
         private readonly Label _head;
         private readonly ListView _list;
         private readonly Button _send, _close;
@@ -76,8 +76,8 @@ namespace SimplePOS
         /// </summary>
         public LinkRestoreForm(TillLink.RestorePreview p, TillLink.RestoreReport report)
         {
-            _p = p;
-            _rep = report;
+            _preview = p;
+            _report = report;
             Ui.Setup(this);
             Text = L.T("lr_title");
             ClientSize = new Size(940, 620);
@@ -122,7 +122,7 @@ namespace SimplePOS
         {
             get
             {
-                var t = _p.BackupTime;
+                var t = _preview.BackupTime;
                 // The header shows wording for an unknown date rather than the blank that When
                 // would give.
                 return t > DateTime.MinValue ? When(t) : L.T("lr_unknown_date");
@@ -137,28 +137,28 @@ namespace SimplePOS
             _list.BeginUpdate();
             _list.Items.Clear();
             _list.Columns.Clear();
-            if (_rep == null)
+            if (_report == null)
             {
                 _list.Columns.Add(L.T("lr_col_no"), 200);
                 _list.Columns.Add(L.T("lr_col_time"), 220);
                 _list.Columns.Add(L.T("lr_col_total"), 180);
                 _list.Columns.Add(L.T("lr_col_what"), 290);
-                foreach (var s in _p.Receipts)
+                foreach (var s in _preview.Receipts)
                     _list.Items.Add(Row(s.DisplayNo, When(s.Time), Fmt.Money(s.Total), L.T("lr_kind_receipt")));
                 // For credit and points rows, a receipt number of 0 means none and leaves the cell
                 // blank. Credit amounts are minor units turned into money, while points amounts
                 // are shown as a plain count.
-                foreach (var it in _p.Credit)
+                foreach (var it in _preview.Credit)
                     _list.Items.Add(Row(it.Receipt > 0 ? it.Receipt.ToString(Fmt.Inv) : "", When(it.Queued),
                         Fmt.Money(Money.FromMinor(it.Amount)), L.T("lr_kind_credit") + " · " + it.Get("name")));
-                foreach (var it in _p.Points)
+                foreach (var it in _preview.Points)
                     _list.Items.Add(Row(it.Receipt > 0 ? it.Receipt.ToString(Fmt.Inv) : "", When(it.Queued),
                         it.Amount.ToString(Fmt.Inv), L.T("lr_kind_points") + " · " + it.Get("name")));
-                foreach (var it in _p.Customers)
+                foreach (var it in _preview.Customers)
                     _list.Items.Add(Row("", When(it.Queued), "", L.T("lr_kind_customer") + " · " + it.Get("name")));
                 // Damaged records are shown rather than hidden: the list has to say what it has NOT
                 // put back as well as what it has.
-                foreach (var x in _p.Exceptions)
+                foreach (var x in _preview.Exceptions)
                 {
                     var it = Row(x.No > 0 ? x.No.ToString(Fmt.Inv) : "",
                         When(x.Time),
@@ -170,20 +170,20 @@ namespace SimplePOS
                 }
 
                 // Lead with what is wrong, not a wall of numbers.
-                _head.Text = _p.Missing == 0 && _p.Exceptions.Count == 0
-                    ? L.T("lr_none", _p.Id.Length > 0 ? BackupText : When(_p.From))
-                    : (_p.Id.Length > 0
-                        ? L.T("lr_head", BackupText, _p.Receipts.Count)
-                        : L.T("lr_head_manual", When(_p.From), _p.Receipts.Count))
-                        + (_p.Credit.Count + _p.Points.Count + _p.Customers.Count > 0
-                            ? "\n" + L.T("lr_lines", _p.Credit.Count, _p.Points.Count, _p.Customers.Count)
+                _head.Text = _preview.Missing == 0 && _preview.Exceptions.Count == 0
+                    ? L.T("lr_none", _preview.Id.Length > 0 ? BackupText : When(_preview.From))
+                    : (_preview.Id.Length > 0
+                        ? L.T("lr_head", BackupText, _preview.Receipts.Count)
+                        : L.T("lr_head_manual", When(_preview.From), _preview.Receipts.Count))
+                        + (_preview.Credit.Count + _preview.Points.Count + _preview.Customers.Count > 0
+                            ? "\n" + L.T("lr_lines", _preview.Credit.Count, _preview.Points.Count, _preview.Customers.Count)
                             : "")
-                        + (_p.LinesError.Length > 0 ? "\n" + _p.LinesError : "")
-                        + (_p.Exceptions.Count > 0 ? "\n" + L.T("lr_exceptions", _p.Exceptions.Count) : "");
+                        + (_preview.LinesError.Length > 0 ? "\n" + _preview.LinesError : "")
+                        + (_preview.Exceptions.Count > 0 ? "\n" + L.T("lr_exceptions", _preview.Exceptions.Count) : "");
                 // When nothing is missing but exceptions are listed, the button becomes an acknowledgement.
-                _send.Text = _p.Missing == 0 && _p.Exceptions.Count > 0 ? L.T("lr_ack") : L.T("lr_send");
+                _send.Text = _preview.Missing == 0 && _preview.Exceptions.Count > 0 ? L.T("lr_ack") : L.T("lr_send");
                 // Stays disabled only when there is nothing to send and nothing to acknowledge.
-                _send.Enabled = _p.Missing > 0 || _p.Exceptions.Count > 0;
+                _send.Enabled = _preview.Missing > 0 || _preview.Exceptions.Count > 0;
                 _send.Visible = true;
             }
             else
@@ -193,7 +193,7 @@ namespace SimplePOS
                 _list.Columns.Add(L.T("lr_col_total"), 120);
                 _list.Columns.Add(L.T("lr_col_result"), 150);
                 _list.Columns.Add(L.T("lr_col_reason"), 330);
-                foreach (var e in _rep.Rows)
+                foreach (var e in _report.Rows)
                 {
                     // Receipt rows show What as their number. Checked rows and other kinds show
                     // the numeric No, with 0 giving a blank cell.
@@ -215,12 +215,12 @@ namespace SimplePOS
                     else if (e.Result == "check") it.ForeColor = Ui.Orange;
                     _list.Items.Add(it);
                 }
-                _head.Text = L.T("lr_report_head", _rep.SentCount, _rep.ThereCount, _rep.RefusedCount,
-                        _rep.File.Length > 0 ? _rep.File : "-")
-                    + (_rep.Stopped ? "\n" + L.T("lr_stopped") : "")
-                    + (_rep.Verify != null ? "\n" + (_rep.Verify.Missing == 0 ? L.T("lr_verified")
-                        : L.T("lr_verify_missing", _rep.Verify.Missing)) : "")
-                    + (_rep.Exceptions > 0 ? "\n" + L.T("lr_exceptions", _rep.Exceptions) : "");
+                _head.Text = L.T("lr_report_head", _report.SentCount, _report.ThereCount, _report.RefusedCount,
+                        _report.File.Length > 0 ? _report.File : "-")
+                    + (_report.Stopped ? "\n" + L.T("lr_stopped") : "")
+                    + (_report.Verify != null ? "\n" + (_report.Verify.Missing == 0 ? L.T("lr_verified")
+                        : L.T("lr_verify_missing", _report.Verify.Missing)) : "")
+                    + (_report.Exceptions > 0 ? "\n" + L.T("lr_exceptions", _report.Exceptions) : "");
                 // Hidden after a report, so the same preview cannot be sent a second time from
                 // this form.
                 _send.Visible = false;
@@ -263,7 +263,7 @@ namespace SimplePOS
                 // Disabled before the call so a second click cannot start a second send. It is
                 // re-enabled only when the send throws.
                 _send.Enabled = false;
-                _rep = WaitCursor.Run(delegate { return TillLink.SendAgain(_p); });
+                _report = WaitCursor.Run(delegate { return TillLink.SendAgain(_preview); });
                 Fill();
             }
             catch (Exception ex)
