@@ -183,11 +183,11 @@ namespace SimplePOS
             if (u == null)
             {
                 // Every unknown card counts against the single "card" key, whichever card was
-                // used. When this failure starts a lockout, the message gets the fixed figure 5 in
+                // used. When this failure starts a lockout, the message gets the whole lockout in
                 // the slot that Throttled fills with minutes left.
                 bool now = Throttle.Failed("card", DateTime.Now);
                 System.Threading.Thread.Sleep(800);
-                BigMsg.Info(this, now ? L.T("login_too_many", 5) : L.T("card_unknown"));
+                BigMsg.Info(this, now ? L.T("login_too_many", LoginThrottle.LockMinutes) : L.T("card_unknown"));
                 _pass.Focus();
                 return;
             }
@@ -271,7 +271,7 @@ namespace SimplePOS
                 bool now = Throttle.Failed(u.Id, DateTime.Now);
                 // Slow the guessing further; a human re-typing notices nothing.
                 System.Threading.Thread.Sleep(800);
-                BigMsg.Info(this, now ? L.T("login_too_many", 5) : L.T("wrong_password"));
+                BigMsg.Info(this, now ? L.T("login_too_many", LoginThrottle.LockMinutes) : L.T("wrong_password"));
                 _pass.SelectAll();
                 _pass.Focus();
                 return;

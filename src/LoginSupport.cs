@@ -21,7 +21,9 @@ namespace SimplePOS
     public class LoginThrottle
     {
         const int Tries = 5;
-        static readonly TimeSpan LockFor = TimeSpan.FromMinutes(5);
+        /// <summary>How long a lockout lasts.</summary>
+        public const int LockMinutes = 5;
+        static readonly TimeSpan LockFor = TimeSpan.FromMinutes(LockMinutes);
         readonly Dictionary<string, int> _count = new Dictionary<string, int>();
         readonly Dictionary<string, DateTime> _until = new Dictionary<string, DateTime>();
 
