@@ -139,8 +139,7 @@ namespace SimplePOS
                 return;
             }
             // Ask returns true only for the Yes button.
-            bool yes = UpdateOfferForm.Ask(owner, L.T("update_offer", info.Version, RunningBuild.Version, info.Notes));
-            if (yes)
+            if (UpdateOfferForm.Ask(owner, L.T("update_offer", info.Version, RunningBuild.Version, info.Notes)))
             {
                 Install(owner, info);
             }
@@ -481,7 +480,7 @@ namespace SimplePOS
             r.Timeout = 8000;
             r.ReadWriteTimeout = 8000;
             r.UserAgent = BrandPack.UserAgent(RunningBuild.Version);
-            using (HttpWebResponse resp = (HttpWebResponse)r.GetResponse())
+            using (WebResponse resp = r.GetResponse())
             using (StreamReader sr = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
             {
                 return sr.ReadToEnd();
